@@ -72,7 +72,6 @@ namespace CitizenFX.Core
         public static List<string> Log = new List<string>();
 
         internal static List<BaseScript> Scripts;
-        internal static HashSet<int> HeldControls;
         internal static HashSet<int> JustPressedControls;
         internal static HashSet<int> JustReleasedControls;
         internal static HashSet<int> DisabledControls;
@@ -99,7 +98,6 @@ namespace CitizenFX.Core
             Particles = new Dictionary<int, KeyValuePair<string, int>>();
             Log.Clear();
             Scripts = new List<BaseScript>();
-            HeldControls = new HashSet<int>();
             JustPressedControls = new HashSet<int>();
             JustReleasedControls = new HashSet<int>();
             DisabledControls = new HashSet<int>();
@@ -230,14 +228,6 @@ namespace CitizenFX.Core
         static void SetControl(int control, bool down)
         {
             (down ? JustPressedControls : JustReleasedControls).Add(control);
-            if (down)
-            {
-                HeldControls.Add(control);
-            }
-            else
-            {
-                HeldControls.Remove(control);
-            }
         }
 
         /// <summary>
@@ -263,7 +253,7 @@ namespace CitizenFX.Core
             }
         }
 
-        public static string Describe(string eventName, object[] args)
+        internal static string Describe(string eventName, object[] args)
         {
             return string.Join(" ", new[] { eventName }.Concat(args.Select(arg => Convert.ToString(arg, CultureInfo.InvariantCulture))));
         }

@@ -63,7 +63,7 @@ namespace RefuelingNozzle.Host
             {
                 return Command(words);
             }
-            catch (Exception exception) when (exception is FormatException || exception is IndexOutOfRangeException || exception is NullReferenceException)
+            catch (Exception exception) when (exception is FormatException || exception is IndexOutOfRangeException)
             {
                 return Usage;
             }
