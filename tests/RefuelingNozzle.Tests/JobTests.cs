@@ -11,14 +11,14 @@ namespace RefuelingNozzle.Tests
         }
 
         /// <summary>
-        /// Picks up the nozzle and mounts it on the first cap of an adder at 5,0,0, whose
-        /// [FuelCapOffsets] entry puts that cap at 4,-1.6,0.4.
+        /// Picks up the nozzle and presses E at the first cap of an adder at 5,0,0 with that fuel
+        /// level; its [FuelCapOffsets] entry puts that cap at 4,-1.6,0.4.
         /// </summary>
-        static SimulatedEntity MountOnAdder(out SimulatedEntity vehicle)
+        static SimulatedEntity MountOnAdder(string fuel, out SimulatedEntity vehicle)
         {
             SimulatedEntity nozzle = Resource.PickUp();
             vehicle = Resource.Spawn("vehicle adder 5 0 0");
-            Resource.Run("fuel " + vehicle.Handle + " 40", "move 4 -1.6 0", "wait 100", "press 38", "wait 100");
+            Resource.Run("fuel " + vehicle.Handle + " " + fuel, "move 4 -1.6 0", "wait 100", "press 38", "wait 100");
             return nozzle;
         }
 
@@ -84,9 +84,8 @@ namespace RefuelingNozzle.Tests
         [Fact]
         public void MountingPutsTheNozzleOnTheFuelCapUnlessTheTankIsFull()
         {
-            SimulatedEntity nozzle = Resource.PickUp();
-            SimulatedEntity vehicle = Resource.Spawn("vehicle adder 5 0 0");
-            Resource.Run("fuel " + vehicle.Handle + " 100", "move 4 -1.6 0", "wait 100", "press 38", "wait 100");
+            SimulatedEntity vehicle;
+            SimulatedEntity nozzle = MountOnAdder("100", out vehicle);
             Assert.True(Resource.Logged("text \"~g~Tank Full\""));
             Assert.Equal(Simulation.LocalPed, nozzle.AttachedTo);
 
@@ -112,7 +111,7 @@ namespace RefuelingNozzle.Tests
         public void DismountingStopsTheRefuelAndPutsTheNozzleBackInTheHand()
         {
             SimulatedEntity vehicle;
-            SimulatedEntity nozzle = MountOnAdder(out vehicle);
+            SimulatedEntity nozzle = MountOnAdder("40", out vehicle);
             Resource.Run("press 38", "wait 100");
 
             Assert.True(Resource.Logged("event fuel:stopRefuelFromPump"));
