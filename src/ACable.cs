@@ -50,9 +50,9 @@ namespace RefuelingNozzle
             State = RopeState.Detached;
             if(DummyProp != null)
             {
-                // DummyProp is not set to null here, so a later Create will not spawn a new
-                // anchor.
+                // Cleared so that a later Create spawns a new anchor.
                 DummyProp.Delete();
+                DummyProp = null;
             }
         }
 

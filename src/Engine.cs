@@ -37,6 +37,11 @@ namespace RefuelingNozzle
         /// </summary>
         Dictionary<int, int> PlayerParticles = new Dictionary<int, int>();
         /// <summary>
+        /// Spray starts and stops per player server id. A start that is still waiting when the
+        /// count moves on has been stopped or replaced, and starts no effect.
+        /// </summary>
+        Dictionary<int, int> ParticleRequests = new Dictionary<int, int>();
+        /// <summary>
         /// Pump model hash mapped to the height above the pump origin where the rope is anchored.
         /// </summary>
         Dictionary<int, float> TankModels = new Dictionary<int, float>();
@@ -448,6 +453,7 @@ namespace RefuelingNozzle
         public async void StartPlayerParticles(int id, int pumpID)
         {
             StopPlayerParticles(id);
+            int request = ParticleRequests[id];
 
             if (pumpID != 0)
             {
@@ -485,6 +491,11 @@ namespace RefuelingNozzle
                             await Delay(1);
                         }
 
+                        if (ParticleRequests[id] != request)
+                        {
+                            return;
+                        }
+
                         API.UseParticleFxAssetNextCall(dic);
 
                         int particle = API.StartParticleFxLoopedOnEntity(part, objID, 0.0f, 0.230f, 0.250f, 0.0f, 0f, -70.0f, 1.0f, true, true, true);
@@ -497,6 +508,8 @@ namespace RefuelingNozzle
 
         public void StopPlayerParticles(int player)
         {
+            ParticleRequests.TryGetValue(player, out int requests);
+            ParticleRequests[player] = requests + 1;
             if (PlayerParticles.ContainsKey(player))
             {
                 // The particle handle is stopped before the dictionary entry is removed, so the
@@ -715,8 +728,8 @@ namespace RefuelingNozzle
                         cable.Create();
 
                         // The rope can detach by itself, for example when it is stretched past its
-                        // limit. In that case the refuel is stopped only for the owner of the
-                        // nozzle, and then the cable is cleaned up like a normal detach.
+                        // limit. In that case the refuel and the spray are stopped only for the
+                        // owner of the nozzle, and then the cable is cleaned up like a normal detach.
                         cable.OnCableDetach += () =>
                         {
                             if (ped == API.PlayerId())
@@ -724,7 +737,7 @@ namespace RefuelingNozzle
                                 TriggerEvent("fuel:stopRefuelFromPump");
                             }
 
-                            if (isSpraying)
+                            if (ped == API.PlayerId() && isSpraying)
                             {
                                 TriggerServerEvent("pump:triggerSpray", false, 0);
                             }

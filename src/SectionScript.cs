@@ -57,7 +57,7 @@ namespace RefuelingNozzle
             {
                 return (T)Convert.ChangeType(resultIn, typeof(T));
             }
-            catch (InvalidCastException)
+            catch (Exception exception) when (exception is InvalidCastException || exception is FormatException || exception is OverflowException)
             {
                 return result;
             }

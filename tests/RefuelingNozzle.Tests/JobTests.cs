@@ -154,7 +154,11 @@ namespace RefuelingNozzle.Tests
             Resource.Load();
             Resource.Run("player 2");
             SimulatedEntity nozzle = Resource.Spawn("prop prop_cs_fuel_nozle 1 1 0");
-            Resource.Run("as 2 pump:attachCable 0,0,2.3 " + nozzle.NetworkId, "as 2 pump:triggerSpray true " + nozzle.NetworkId, "wait 200");
+            // The stop arrives while the first start still waits for the particle asset.
+            Resource.Run("as 2 pump:attachCable 0,0,2.3 " + nozzle.NetworkId, "as 2 pump:triggerSpray true " + nozzle.NetworkId, "as 2 pump:triggerSpray false 0", "wait 200");
+            Assert.Empty(Simulation.Particles);
+
+            Resource.Run("as 2 pump:triggerSpray true " + nozzle.NetworkId, "wait 200");
 
             Assert.Equal(nozzle.Handle, Assert.Single(Simulation.Ropes.Values).FirstEntity);
             Assert.Equal(nozzle.Handle, Assert.Single(Simulation.Particles.Values).Value);

@@ -12,7 +12,7 @@ namespace RefuelingNozzle.Tests
         {
             string folder = Resource.WithSettings();
             File.WriteAllText(Path.Combine(folder, "test.ini"),
-                "loose 1\r\n}\r\n// note\r\n{[One]\r\nkey first\r\nkey second\r\n//key hidden\r\nnumber 42\r\n}\r\n{Empty}\r\n");
+                "loose 1\r\n}\r\n// note\r\n{[One]\r\nkey first\r\nkey second\r\n//key hidden\r\nnumber 42\r\nword three\r\nhuge 99999999999\r\n}\r\n{Empty}\r\n");
             Simulation.Reset(folder);
             SectionScript script = new SectionScript("test.ini", true);
 
@@ -20,6 +20,8 @@ namespace RefuelingNozzle.Tests
             Assert.Equal("first", script.GetValue("[One]", "key", ""));
             Assert.Equal("none", script.GetValue("[One]", "//key", "none"));
             Assert.Equal(42, script.GetValue("[One]", "number", 0));
+            Assert.Equal(3.5f, script.GetValue("[One]", "word", 3.5f));
+            Assert.Equal(7, script.GetValue("[One]", "huge", 7));
             Assert.True(script.SectionExists("Empty"));
             Assert.Equal(7, script.GetValue("[Missing]", "number", 7));
             Assert.Equal(7, script.GetValue("[One]", "missing", 7));
