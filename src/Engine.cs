@@ -179,8 +179,6 @@ namespace RefuelingNozzle
                 pump.Value.Update();
             }
 
-            Ped playerPed = Game.PlayerPed;
-
             // The nearest pump is searched only while nothing is in hand. While the nozzle is
             // held, CurrentPumpData keeps the pump it was taken from.
             if (CurrentHandPumpId == 0)
@@ -457,10 +455,10 @@ namespace RefuelingNozzle
 
             if (pumpID != 0)
             {
-                int ped = API.GetPlayerFromServerId(id);
+                int player = API.GetPlayerFromServerId(id);
 
                 // -1 means the server id does not map to a player known to this client.
-                if (ped != -1)
+                if (player != -1)
                 {
                     int objID = API.NetToObj(pumpID);
                     int timeout = 0;
@@ -482,12 +480,12 @@ namespace RefuelingNozzle
 
                     if (objID != 0)
                     {
-                        string dic = "core";
-                        string part = "veh_petrol_leak";
+                        string assetName = "core";
+                        string effectName = "veh_petrol_leak";
 
-                        while (!API.HasNamedPtfxAssetLoaded(dic))
+                        while (!API.HasNamedPtfxAssetLoaded(assetName))
                         {
-                            API.RequestNamedPtfxAsset(dic);
+                            API.RequestNamedPtfxAsset(assetName);
                             await Delay(1);
                         }
 
@@ -496,9 +494,9 @@ namespace RefuelingNozzle
                             return;
                         }
 
-                        API.UseParticleFxAssetNextCall(dic);
+                        API.UseParticleFxAssetNextCall(assetName);
 
-                        int particle = API.StartParticleFxLoopedOnEntity(part, objID, 0.0f, 0.230f, 0.250f, 0.0f, 0f, -70.0f, 1.0f, true, true, true);
+                        int particle = API.StartParticleFxLoopedOnEntity(effectName, objID, 0.0f, 0.230f, 0.250f, 0.0f, 0f, -70.0f, 1.0f, true, true, true);
 
                         PlayerParticles.Add(id, particle);
                     }
@@ -645,19 +643,19 @@ namespace RefuelingNozzle
                 {
                     // Fallback when there is no petrol tank bone: 0.25 outside each rear wheel,
                     // 0.2 back and 0.6 up. This assumes the wheel_lr and wheel_rr bones exist.
-                    int boneId2 = API.GetEntityBoneIndexByName(vehicle.Handle, "wheel_lr");
-                    int boneId3 = API.GetEntityBoneIndexByName(vehicle.Handle, "wheel_rr");
+                    int leftWheelBoneId = API.GetEntityBoneIndexByName(vehicle.Handle, "wheel_lr");
+                    int rightWheelBoneId = API.GetEntityBoneIndexByName(vehicle.Handle, "wheel_rr");
 
-                    Vector3 wheelCoords = vehicle.Bones[boneId2].Position;
-                    Vector3 wheelCoords2 = vehicle.Bones[boneId3].Position;
+                    Vector3 leftWheelCoords = vehicle.Bones[leftWheelBoneId].Position;
+                    Vector3 rightWheelCoords = vehicle.Bones[rightWheelBoneId].Position;
 
-                    Vector3 posInfronttwheel = GetPointInfrontOfPosition(wheelCoords, -vehicle.RightVector, 0.25f);
-                    Vector3 posInfronttwheel2 = GetPointInfrontOfPosition(posInfronttwheel, -vehicle.ForwardVector, 0.200f);
-                    Vector3 offset = new Vector3(posInfronttwheel2.X, posInfronttwheel2.Y, posInfronttwheel2.Z + 0.6f);
+                    Vector3 outsideLeftWheel = GetPointInfrontOfPosition(leftWheelCoords, -vehicle.RightVector, 0.25f);
+                    Vector3 behindLeftWheel = GetPointInfrontOfPosition(outsideLeftWheel, -vehicle.ForwardVector, 0.200f);
+                    Vector3 offset = new Vector3(behindLeftWheel.X, behindLeftWheel.Y, behindLeftWheel.Z + 0.6f);
 
-                    Vector3 posInfronttwheel3 = GetPointInfrontOfPosition(wheelCoords2, vehicle.RightVector, 0.25f);
-                    Vector3 posInfronttwheel4 = GetPointInfrontOfPosition(posInfronttwheel3, -vehicle.ForwardVector, 0.200f);
-                    Vector3 offset2 = new Vector3(posInfronttwheel4.X, posInfronttwheel4.Y, posInfronttwheel4.Z + 0.6f);
+                    Vector3 outsideRightWheel = GetPointInfrontOfPosition(rightWheelCoords, vehicle.RightVector, 0.25f);
+                    Vector3 behindRightWheel = GetPointInfrontOfPosition(outsideRightWheel, -vehicle.ForwardVector, 0.200f);
+                    Vector3 offset2 = new Vector3(behindRightWheel.X, behindRightWheel.Y, behindRightWheel.Z + 0.6f);
 
                     return new Tuple<Vector3, Vector3>(offset, offset2);
                 }
@@ -669,7 +667,7 @@ namespace RefuelingNozzle
             // Prop(0) is the "no pump" value that OnTick tests through Handle != 0. The 2.0 is
             // both the starting best distance and the search radius, so only pumps closer than 2
             // units count. For example, a pump 1.4 away is kept, and a pump 2.1 away is ignored.
-            Tuple<Prop, float> NoProp = new Tuple<Prop, float>(new Prop(0), 2.0f);
+            Tuple<Prop, float> NearestPump = new Tuple<Prop, float>(new Prop(0), 2.0f);
 
             Ped playerPed = Game.PlayerPed;
             Vector3 playerPos = playerPed.Position;
@@ -682,14 +680,14 @@ namespace RefuelingNozzle
                     Vector3 diff = playerPos - prop.Position;
                     float distance = diff.Length();
 
-                    if (distance < NoProp.Item2)
+                    if (distance < NearestPump.Item2)
                     {
-                        NoProp = new Tuple<Prop, float>(prop, distance);
+                        NearestPump = new Tuple<Prop, float>(prop, distance);
                     }
                 }
             }
 
-            return NoProp;
+            return NearestPump;
         }
 
         public async void CreatePlayerPumpCable(int id, Vector3 position, int pumpID)
@@ -698,9 +696,9 @@ namespace RefuelingNozzle
 
             if (pumpID != 0)
             {
-                int ped = API.GetPlayerFromServerId(id);
+                int player = API.GetPlayerFromServerId(id);
 
-                if (ped != -1)
+                if (player != -1)
                 {
                     int objID = API.NetToObj(pumpID);
 
@@ -732,12 +730,12 @@ namespace RefuelingNozzle
                         // owner of the nozzle, and then the cable is cleaned up like a normal detach.
                         cable.OnCableDetach += () =>
                         {
-                            if (ped == API.PlayerId())
+                            if (player == API.PlayerId())
                             {
                                 TriggerEvent("fuel:stopRefuelFromPump");
                             }
 
-                            if (ped == API.PlayerId() && isSpraying)
+                            if (player == API.PlayerId() && isSpraying)
                             {
                                 TriggerServerEvent("pump:triggerSpray", false, 0);
                             }
@@ -749,7 +747,7 @@ namespace RefuelingNozzle
 
                         // Only the player who picked up the nozzle attaches it to their hand.
                         // Other clients only see the rope.
-                        if (ped == API.PlayerId())
+                        if (player == API.PlayerId())
                         {
                             CurrentHandPumpId = objID;
                             int playerPed = Game.PlayerPed.Handle;
@@ -775,11 +773,11 @@ namespace RefuelingNozzle
                 cable.DeleteRopes();
                 PlayerPumps.Remove(id);
 
-                int ped = API.GetPlayerFromServerId(id);
+                int player = API.GetPlayerFromServerId(id);
 
                 // Only the owner deletes the nozzle object, using the handle saved by
                 // DeleteHandPump.
-                if (ped == API.PlayerId())
+                if (player == API.PlayerId())
                 {
                     API.DetachEntity(TempPumpId, true, true);
                     API.DeleteEntity(ref TempPumpId);
@@ -800,24 +798,24 @@ namespace RefuelingNozzle
                 Vector3 offsetPosition = veh.GetPositionOffset(position);
 
                 int boneID = API.GetEntityBoneIndexByName(veh.Handle, "petroltank");
-                float heading = -45.0f;
+                float pitch = -45.0f;
 
                 // Vehicles with a petrol tank bone get a -50 degree pitch. The other vehicles get
                 // -45.
                 if (boneID != -1)
                 {
-                    heading = -50.0f;
+                    pitch = -50.0f;
                 }
 
                 if (toRight)
                 {
                     API.AttachEntityToEntity(CurrentHandPumpId, veh.Handle, -1, offsetPosition.X, offsetPosition.Y, offsetPosition.Z,
-                        heading, 0.0f, 90.0f, true, true, false, false, 0, true);
+                        pitch, 0.0f, 90.0f, true, true, false, false, 0, true);
                 }
                 else
                 {
                     API.AttachEntityToEntity(CurrentHandPumpId, veh.Handle, -1, offsetPosition.X, offsetPosition.Y, offsetPosition.Z,
-                        heading, 0.0f, -90.0f, true, true, false, false, 0, true);
+                        pitch, 0.0f, -90.0f, true, true, false, false, 0, true);
                 }
             }
         }
@@ -879,14 +877,14 @@ namespace RefuelingNozzle
         public async void CreateHandPump(Tuple<Prop,float> pumpData)
         {
             Prop pumpProp = pumpData.Item1;
-            Vector3 pumpPosOriginalPosition = pumpProp.Position;
-            Vector3 pumpPos = new Vector3(pumpPosOriginalPosition.X, pumpPosOriginalPosition.Y, pumpPosOriginalPosition.Z + 2.3f);
+            Vector3 pumpOrigin = pumpProp.Position;
+            Vector3 pumpPos = new Vector3(pumpOrigin.X, pumpOrigin.Y, pumpOrigin.Z + 2.3f);
 
             int hash = pumpProp.Model.Hash;
 
             if (TankModels.ContainsKey(hash))
             {
-                pumpPos = new Vector3(pumpPosOriginalPosition.X, pumpPosOriginalPosition.Y, pumpPosOriginalPosition.Z + TankModels[hash]);
+                pumpPos = new Vector3(pumpOrigin.X, pumpOrigin.Y, pumpOrigin.Z + TankModels[hash]);
             }
 
             PlaySound("pickup");
@@ -927,9 +925,7 @@ namespace RefuelingNozzle
         {
             float screenX = 0, screenY = 0;
             // Text is drawn only when the point projects onto the screen.
-            bool returnValue = API.World3dToScreen2d(x, y, z, ref screenX, ref screenY);
-
-            if (returnValue)
+            if (API.World3dToScreen2d(x, y, z, ref screenX, ref screenY))
             {
                 API.SetTextScale(0.35f, 0.35f);
                 API.SetTextFont(4);
