@@ -47,15 +47,15 @@ namespace RefuelingNozzle
             if (!SectionExists(section))
                 return result;
 
-            object resultIn = GetData(section, key, result.ToString());
+            object value = GetData(section, key, result.ToString());
 
-            if (resultIn is T variable)
+            if (value is T variable)
             {
                 return variable;
             }
             try
             {
-                return (T)Convert.ChangeType(resultIn, typeof(T));
+                return (T)Convert.ChangeType(value, typeof(T));
             }
             catch (Exception exception) when (exception is InvalidCastException || exception is FormatException || exception is OverflowException)
             {
@@ -67,13 +67,13 @@ namespace RefuelingNozzle
         /// </summary>
         public string GetData(string section, string key, string result)
         {
-            foreach (Tuple<string, Dictionary<string, string>> ll in LoadedData)
+            foreach (Tuple<string, Dictionary<string, string>> entry in LoadedData)
             {
-                if (ll.Item1.Equals(section))
+                if (entry.Item1.Equals(section))
                 {
-                    if (ll.Item2.ContainsKey(key))
+                    if (entry.Item2.ContainsKey(key))
                     {
-                        return ll.Item2[key];
+                        return entry.Item2[key];
                     }
                     return result;
                 }
@@ -101,8 +101,8 @@ namespace RefuelingNozzle
             string currentSection = "";
             Dictionary<string, string> data = new Dictionary<string, string>();
 
-            string json = LoadResourceFile(GetCurrentResourceName(), FileName);
-            foreach (string line in json.Split('\n'))
+            string content = LoadResourceFile(GetCurrentResourceName(), FileName);
+            foreach (string line in content.Split('\n'))
             {
                 // Stripping "\r" makes both LF and CRLF files parse the same way.
                 string aLine = line.Replace("\r", "");
@@ -143,11 +143,11 @@ namespace RefuelingNozzle
                         // Comments are recognised only at the start of a line.
                         if (!aLine.StartsWith(COMMENT_PREFIX))
                         {
-                            Tuple<string, string> dd = ConvertToData(aLine);
+                            Tuple<string, string> pair = ConvertToData(aLine);
                             // For a duplicated key the first value wins.
-                            if (!data.ContainsKey(dd.Item1))
+                            if (!data.ContainsKey(pair.Item1))
                             {
-                                data.Add(dd.Item1, dd.Item2);
+                                data.Add(pair.Item1, pair.Item2);
                             }
                         }
                     }
@@ -160,17 +160,17 @@ namespace RefuelingNozzle
         /// </summary>
         public Tuple<string, string> ConvertToData(string text)
         {
-            int find = text.IndexOf(SPLIT_CHAR);
-            if (find == -1)
+            int splitIndex = text.IndexOf(SPLIT_CHAR);
+            if (splitIndex == -1)
             {
                 return new Tuple<string, string>(text, "");
             }
-            string next = "";
-            if (find - 1 < text.Length)
+            string value = "";
+            if (splitIndex - 1 < text.Length)
             {
-                next = text.Substring(find + 1, (text.Length - find) - 1);
+                value = text.Substring(splitIndex + 1, (text.Length - splitIndex) - 1);
             }
-            return new Tuple<string, string>(text.Substring(0, find), next);
+            return new Tuple<string, string>(text.Substring(0, splitIndex), value);
         }
         public void Dispose()
         {
