@@ -53,10 +53,10 @@ namespace RefuelingNozzle
                 // is dropped and not carried into the next interval.
                 if (diff > Interval)
                 {
-                    double df = (double)(diff - Interval);
+                    double overshoot = diff - Interval;
                     // Overshoot as a percentage of Interval: an Interval of 1000 and a diff of
                     // 1050 give 50 ms and 5.0.
-                    double percent = (df * 100) / (double)Interval;
+                    double percent = (overshoot * 100) / Interval;
                     // The event's Interval field receives the actual elapsed time, not the
                     // configured one.
                     Elapsed?.Invoke(this, new FrameTimerEventArgs((diff - Interval),
@@ -79,8 +79,7 @@ namespace RefuelingNozzle
             if (IsRunning)
             {
                 CurrentTime = GetGameTimer();
-                int diff = CurrentTime - OldTime;
-                return diff;
+                return CurrentTime - OldTime;
             }
             return -1;
         }
@@ -91,7 +90,7 @@ namespace RefuelingNozzle
             {
                 
                 // Result is in seconds: an Interval of 2000 with 500 ms elapsed gives 1.5.
-                return ((double)(Interval - (TimeElapsed)) / 1000f);
+                return (double)(Interval - TimeElapsed) / 1000f;
             }
             return -1;
         }
