@@ -126,7 +126,7 @@ namespace RefuelingNozzle
                 if ((Target.Position - Position).Length() > MaxLengthBeforeBreak)
                 {
                     //Rope broke
-                    if (ExplodeOnBreak && Target.Exists() == true)
+                    if (ExplodeOnBreak && Target.Exists())
                     {
                         World.AddExplosion(Position, ExplosionType.GasTank, 1, 1);
                     }
