@@ -3,17 +3,17 @@ namespace RefuelingNozzle
     class JsonVar
     {
         public string name;
-        public string var;
+        public string value;
         public string json = "";
         public JsonVar()
         {
 
         }
-        public JsonVar(string name, object var)
+        public JsonVar(string name, object value)
         {
             // Every value, numbers included, becomes a JSON string through ToString. Name and
             // value are inserted as they are.
-            json = "\"" + name + "\":\"" + var.ToString() + "\"";
+            json = "\"" + name + "\":\"" + value.ToString() + "\"";
         }
         public static string GenerateJsonString(params JsonVar[] vars)
         {
