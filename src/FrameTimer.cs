@@ -59,7 +59,7 @@ namespace RefuelingNozzle
                     double percent = (overshoot * 100) / Interval;
                     // The event's Interval field receives the actual elapsed time, not the
                     // configured one.
-                    Elapsed?.Invoke(this, new FrameTimerEventArgs((diff - Interval),
+                    Elapsed?.Invoke(this, new FrameTimerEventArgs(overshoot,
                         percent, diff));
                     OldTime = CurrentTime;
                 }
